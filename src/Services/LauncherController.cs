@@ -32,7 +32,7 @@ internal sealed class LauncherController : IDisposable
 
     internal event Action? Changed;
 
-    private string T(string de, string en) => Settings.Language == "en" ? en : de;
+    internal string T(string de, string en) => Settings.Language == "en" ? en : de;
 
     internal LauncherController()
     {
