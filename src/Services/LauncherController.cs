@@ -20,7 +20,7 @@ internal sealed class LauncherController : IDisposable
     private bool disposed;
     private string? token;
 
-    internal LauncherConfig Config { get; } = new();
+    internal LauncherConfig Config { get; } = JsonState.Read<LauncherConfig>(Path.Combine(AppContext.BaseDirectory, "launcher.json")) ?? new();
     internal LauncherSnapshot Snapshot { get; private set; } = LauncherSnapshot.Empty;
     internal UserSettings Settings { get; }
     internal LaunchMode Mode { get; private set; }
