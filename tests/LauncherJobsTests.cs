@@ -50,6 +50,7 @@ public class LauncherJobsTests
         Assert.Equal(LaunchMode.Update, controller.Mode);
         controller.Settings.AutoUpdate = true;
         await controller.Refresh();
+        while (controller.Busy) await Task.Delay(10);
         Assert.Equal((LaunchMode.Play, "v2"), (controller.Mode, controller.InstalledVersion));
     }
 

@@ -110,8 +110,9 @@ internal sealed class LauncherController : IDisposable
             {
                 Evaluate();
                 // Auto-update only starts for installs this launcher owns, and only after Evaluate
-                // has seen a version differing from the offered manifest.
-                if (Mode == LaunchMode.Update && Settings.AutoUpdate && OwnsInstall) await Install(false);
+                // has seen a version differing from the offered manifest. It is not awaited, so
+                // later refreshes still run during the download.
+                if (Mode == LaunchMode.Update && Settings.AutoUpdate && OwnsInstall) _ = Install(false);
             }
         }
         catch (OperationCanceledException) when (life.IsCancellationRequested) { }
@@ -315,8 +316,9 @@ internal sealed class LauncherController : IDisposable
     {
         if (Busy || Mode == LaunchMode.Running) return;
         Busy = true; Mode = LaunchMode.Working; Signal();
-        try { await Store.Uninstall(life.Token); }
-        finally { Busy = false; paused = false; Evaluate(T("Verwaltete Dateien entfernt. Spielstände blieben erhalten.", "Managed files removed. Saves were preserved.")); }
+        string? note = null;
+        try { await Store.Uninstall(life.Token); note = T("Verwaltete Dateien entfernt. Spielstände blieben erhalten.", "Managed files removed. Saves were preserved."); }
+        finally { Busy = false; paused = false; Evaluate(note); }
     }
 
     internal Task SetFolder(string path)
