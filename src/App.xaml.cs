@@ -11,12 +11,12 @@ public partial class App
     {
         base.OnStartup(e);
         // The list pattern matches only when exactly these three arguments follow the flag.
-        if (e.Args is ["--remote-test", var address, var launcherBuild, var report])
+        if (e.Args is ["--remote-test", var address, var fingerprint, var report])
         {
             // No window opens in test modes, so explicit shutdown stops the app from deciding its
             // own lifetime while the awaited check is still running.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            try { await RemoteCheck.Run(address, launcherBuild, report); Shutdown(0); }
+            try { await RemoteCheck.Run(address, fingerprint, report); Shutdown(0); }
             catch (Exception ex) { await File.WriteAllTextAsync(report, "FAIL " + ex); Shutdown(1); }
             return;
         }
