@@ -28,12 +28,12 @@ internal static class RemoteCheck
             HttpRequestMessage req,
             CancellationToken ct)
         {
-            HttpResponseMessage r = await base.SendAsync(req, ct);
+            HttpResponseMessage response = await base.SendAsync(req, ct);
             calls.Add((
                 req.RequestUri!.AbsolutePath,
                 req.Headers.Range?.Ranges.First().From ?? 0,
-                r.StatusCode));
-            return r;
+                response.StatusCode));
+            return response;
         }
 
     }
@@ -95,11 +95,11 @@ internal static class RemoteCheck
         Boolean stopped = false;
         using (HttpBackend backend = Open("v2"))
         {
-            Manifest? m = await backend.GetGameManifest(ct) ??
+            Manifest? manifest = await backend.GetGameManifest(ct) ??
                 throw new InvalidDataException("v2 manifest missing");
             try
             {
-                await store.Install(m, backend, () => 1, new Immediate<Transfer>(t =>
+                await store.Install(manifest, backend, () => 1, new Immediate<Transfer>(t =>
                 {
                     // Cancels on the first progress strictly between 0 and 100 percent, so the
                     // pause lands mid-transfer.
@@ -116,10 +116,10 @@ internal static class RemoteCheck
         Check(stopped && store.ReadReceipt()?.Pending?.Version == "v2", "No resumable receipt");
         using (HttpBackend backend = Open("v2"))
         {
-            Manifest? m = await backend.GetGameManifest(ct) ??
+            Manifest? manifest = await backend.GetGameManifest(ct) ??
                 throw new InvalidDataException("v2 manifest missing");
-            await store.Install(m, backend, () => 0, quiet, ct);
-            Check(await store.Verify(m, ct) == 0, "Update integrity");
+            await store.Install(manifest, backend, () => 0, quiet, ct);
+            Check(await store.Verify(manifest, ct) == 0, "Update integrity");
             // Requires one download of the unchanged file in total and a resumed v2 request with a
             // nonzero offset answered by HTTP 206.
             Check(calls.Count(r => r.Path == "/files/exe") == 1 &&
@@ -131,11 +131,11 @@ internal static class RemoteCheck
             // file.
             await File.WriteAllBytesAsync(Path.Combine(folder, "Ixlador", "content.bin"),
                 [1], ct);
-            Check(await store.Verify(m, ct) == 1, "Bad file not detected");
+            Check(await store.Verify(manifest, ct) == 1, "Bad file not detected");
             Int32 prior = calls.Count;
-            await store.Install(m, backend, () => 0, quiet, ct);
+            await store.Install(manifest, backend, () => 0, quiet, ct);
             // The repair must issue exactly one request, for the damaged file only.
-            Check(await store.Verify(m, ct) == 0 &&
+            Check(await store.Verify(manifest, ct) == 0 &&
                 calls.Skip(prior).All(r => r.Path == "/files/v2") &&
                 calls.Count == prior + 1,
                 "Only damaged file should be fetched");
