@@ -18,7 +18,7 @@ internal sealed class LauncherController : IDisposable
     private bool paused;
     private bool refreshing;
     private bool disposed;
-    private string? token;
+    private string? accessToken;
 
     internal LauncherConfig Config { get; } = JsonState.Read<LauncherConfig>(Path.Combine(AppContext.BaseDirectory, "launcher.json")) ?? new();
     internal LauncherSnapshot Snapshot { get; private set; } = LauncherSnapshot.Empty;
@@ -160,7 +160,7 @@ internal sealed class LauncherController : IDisposable
     private InstallStore Store => new(Settings.InstallRoot);
     internal bool OwnsInstall => Store.Owned;
     internal bool RequiresDownloadLicense => backend.RequiresLicense;
-    internal bool CanSignOut => token != null;
+    internal bool CanSignOut => accessToken != null;
 
     internal async Task<string> RedeemDownloadLicense(string key)
     {
@@ -185,9 +185,9 @@ internal sealed class LauncherController : IDisposable
 
     internal async Task SignOut()
     {
-        if (token == null) return;
-        await backend.SignOut(token, life.Token);
-        token = null;
+        if (accessToken == null) return;
+        await backend.SignOut(accessToken, life.Token);
+        accessToken = null;
         Snapshot = Snapshot with { Profile = null };
         Signal();
     }
@@ -198,11 +198,10 @@ internal sealed class LauncherController : IDisposable
         // Ein ungültiger Serverwert darf niemals an den Spielprozess weitergereicht
         // oder als Teardown-Host für eine manipulierte lokale Konfiguration dienen.
         string server = Config.GameServer;
-        System.Net.IPEndPoint? endpoint;
         // Accepts either a literal IP endpoint or a bare DNS host with a port in 1 to 65535; any
         // path, query, fragment or user info makes the value unusable, so the launch is refused by
         // throwing rather than passing it on.
-        if (!IPEndPoint.TryParse(server, out endpoint)
+        if (!IPEndPoint.TryParse(server, out _)
             && (!Uri.TryCreate("udp://" + server, UriKind.Absolute, out Uri? uri)
                 || uri.HostNameType != UriHostNameType.Dns
                 || uri.Port is <= 0 or > 65535
